@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using OFT.Attributes.Editors;
 
 namespace VelmeNo;
 
