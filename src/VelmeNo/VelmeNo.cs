@@ -1140,11 +1140,18 @@ public partial class VelmeNo : Indicator
     {
         EnsureCapacity(bar + 1);
 
+        // A live update of the last history trade replaces this version of it.
+        _lastTradeBar = bar;
+        Array.Clear(_lastTradeDelta, 0, BucketCount);
+
         decimal signed = trade.Volume * (trade.Direction == TradeDirection.Buy ? 1 : -1);
         for (int b = 0; b < BucketCount; b++)
         {
             if (_enabled[b] && Matches(b, trade.Volume))
+            {
                 _barDelta[b][bar] += signed;
+                _lastTradeDelta[b] = signed;
+            }
         }
     }
 
