@@ -36,11 +36,9 @@ public class ValueDataSeries
 
     public ValueDataSeries(string id, string name)
     {
-        Id = id;
         Name = name;
     }
 
-    public string Id { get; }
     public string Name { get; set; }
     public VisualMode VisualType { get; set; }
     public int Width { get; set; } = 1;

@@ -75,6 +75,7 @@ public class VelmeNoTests
         Assert.Equal(new[] { 0m, 12m, 12m, 0m }, Buckets(indicator, 1));
         Assert.Equal(new[] { 0m, 9m, 12m, 0m }, Buckets(indicator, 2));
         Assert.Equal(new[] { 0m, -1m, 0m, 0m }, Buckets(indicator, 3));
+        Assert.True(indicator.DataSeries[1].IsEndOfLine(0));
     }
 
     [Fact]
