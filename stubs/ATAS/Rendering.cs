@@ -7,15 +7,13 @@ using System.IO;
 
 namespace OFT.Attributes
 {
+    /// <summary>The indicator's help page; the host here shows no help button, so it keeps nothing.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class HelpLinkAttribute : Attribute
     {
         public HelpLinkAttribute(string url)
         {
-            Url = url;
         }
-
-        public string Url { get; }
     }
 }
 
