@@ -1111,16 +1111,18 @@ public partial class VelmeNo : Indicator
         if (_liveFirstBar < 0 || bar < _liveFirstBar)
             _liveFirstBar = bar;
 
+        if (isUpdate)
+        {
+            // An update replaces the previous version of the same trade; once a new bar has opened,
+            // that bar takes the difference.
+            for (int b = 0; b < BucketCount; b++)
+                _barDelta[b][bar] -= _lastTradeDelta[b];
+        }
+
         if (bar != _lastTradeBar)
         {
             Array.Clear(_lastTradeDelta, 0, BucketCount);
             _lastTradeBar = bar;
-        }
-        else if (isUpdate)
-        {
-            // An update replaces the previous version of the same trade.
-            for (int b = 0; b < BucketCount; b++)
-                _barDelta[b][bar] -= _lastTradeDelta[b];
         }
 
         Array.Clear(_lastTradeDelta, 0, BucketCount);
