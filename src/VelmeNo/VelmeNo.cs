@@ -1025,15 +1025,15 @@ public partial class VelmeNo : Indicator
         if (trade.Direction == TradeDirection.Between)
             return;
 
-        if (!_tradesReceived)
-        {
-            if (_calculating)
-                _gapTrades.Enqueue(trade);
-            return;
-        }
-
         lock (_locker)
         {
+            if (!_tradesReceived)
+            {
+                if (_calculating)
+                    _gapTrades.Enqueue(trade);
+                return;
+            }
+
             int bar = CurrentBar - 1;
             if (bar < 0)
                 return;
@@ -1054,15 +1054,15 @@ public partial class VelmeNo : Indicator
         if (trade.Direction == TradeDirection.Between)
             return;
 
-        if (!_tradesReceived)
-        {
-            if (_calculating)
-                _gapTrades.Enqueue(trade);
-            return;
-        }
-
         lock (_locker)
         {
+            if (!_tradesReceived)
+            {
+                if (_calculating)
+                    _gapTrades.Enqueue(trade);
+                return;
+            }
+
             int bar = CurrentBar - 1;
             if (bar < 0)
                 return;
@@ -1078,15 +1078,15 @@ public partial class VelmeNo : Indicator
         if (_cumulativeTrades)
             return;
 
-        if (!_tradesReceived)
-        {
-            if (_calculating)
-                _gapTicks.Enqueue(trade);
-            return;
-        }
-
         lock (_locker)
         {
+            if (!_tradesReceived)
+            {
+                if (_calculating)
+                    _gapTicks.Enqueue(trade);
+                return;
+            }
+
             int bar = CurrentBar - 1;
             if (bar < 0)
                 return;
