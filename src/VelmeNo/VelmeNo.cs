@@ -58,7 +58,7 @@ public partial class VelmeNo : Indicator
     private int _lastBar = -1;
     private int _lastAlertBar = -1;
 
-    private readonly Queue<CumulativeTrade> _gapTrades = new Queue<CumulativeTrade>();
+    private readonly Queue<(CumulativeTrade Trade, bool IsUpdate)> _gapTrades = new Queue<(CumulativeTrade Trade, bool IsUpdate)>();
     private readonly Queue<MarketDataArg> _gapTicks = new Queue<MarketDataArg>();
 
     private readonly bool[] _enabled = { true, true, true, false };
@@ -974,13 +974,13 @@ public partial class VelmeNo : Indicator
 
             while (_gapTrades.Count > 0)
             {
-                var trade = _gapTrades.Dequeue();
+                var (trade, isUpdate) = _gapTrades.Dequeue();
                 if (trade.Direction == TradeDirection.Between || trade.Time <= _histLastTradeTime)
                     continue;
 
                 int bar = BarForTime(trade.Time);
                 if (bar >= 0)
-                    ApplyTradeLive(trade, bar, false);
+                    ApplyTradeLive(trade, bar, isUpdate);
             }
 
             while (_gapTicks.Count > 0)
@@ -1030,7 +1030,7 @@ public partial class VelmeNo : Indicator
             if (!_tradesReceived)
             {
                 if (_calculating)
-                    _gapTrades.Enqueue(trade);
+                    _gapTrades.Enqueue((trade, false));
                 return;
             }
 
@@ -1059,7 +1059,7 @@ public partial class VelmeNo : Indicator
             if (!_tradesReceived)
             {
                 if (_calculating)
-                    _gapTrades.Enqueue(trade);
+                    _gapTrades.Enqueue((trade, true));
                 return;
             }
 

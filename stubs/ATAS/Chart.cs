@@ -16,7 +16,7 @@ public class Chart
 {
     internal readonly List<IndicatorCandle> Candles = new List<IndicatorCandle>();
     private readonly List<CumulativeTrade> _trades = new List<CumulativeTrade>();
-    private readonly List<CumulativeTradesRequest> _pending = new List<CumulativeTradesRequest>();
+    private readonly List<(CumulativeTradesRequest Request, List<CumulativeTrade> Trades)> _pending = new List<(CumulativeTradesRequest Request, List<CumulativeTrade> Trades)>();
     private readonly TimeSpan _period;
     private Indicator _indicator;
 
@@ -30,6 +30,8 @@ public class Chart
 
     /// <summary>Off: the feed serves no session history, and a request for it throws.</summary>
     public bool ServesHistory { get; set; } = true;
+    /// <summary>Off: the feed answers only when AnswerRequests is called, not after each fragment.</summary>
+    public bool AnswersAtOnce { get; set; } = true;
     public InstrumentInfo InstrumentInfo { get; }
     public ChartContainer Container { get; }
     public ChartInfo ChartInfo { get; }
@@ -49,7 +51,7 @@ public class Chart
     /// <summary>
     /// One executed fragment. Before an indicator is loaded it only becomes history; after, it is played
     /// live: a new candle when it is past the last one's period, OnNewTrade, then the cumulative trade
-    /// that it starts or grows. The feed then answers the history requests that are waiting.
+    /// that it starts or grows. The feed then answers the history requests that are waiting, when AnswersAtOnce.
     /// </summary>
     public void AddTrade(DateTime time, TradeDirection direction, decimal volume)
     {
@@ -77,16 +79,17 @@ public class Chart
             _indicator?.OnCumulativeTrade(running);
         }
 
-        AnswerRequests();
+        if (AnswersAtOnce)
+            AnswerRequests();
     }
 
-    /// <summary>The feed answers each waiting request with every cumulative trade from its time on.</summary>
+    /// <summary>The feed answers each waiting request with every cumulative trade from its time on that it held when asked.</summary>
     public void AnswerRequests()
     {
         var waiting = _pending.ToArray();
         _pending.Clear();
-        foreach (var request in waiting)
-            _indicator.OnCumulativeTradesResponse(request, _trades.Where(t => t.Time >= request.Time).ToList());
+        foreach (var (request, trades) in waiting)
+            _indicator.OnCumulativeTradesResponse(request, trades);
     }
 
     /// <summary>Draws the indicator, when it draws for itself, writing each drawing call to the output.</summary>
@@ -104,7 +107,7 @@ public class Chart
     {
         if (!ServesHistory)
             throw new InvalidOperationException("the feed serves no session history");
-        _pending.Add(request);
+        _pending.Add((request, _trades.Where(t => t.Time >= request.Time).ToList()));
     }
 }
 

@@ -123,11 +123,17 @@ public class VelmeNoTests
     public void LiveTradesAddToTheLastBarAndAnUpdateReplacesItsEarlierVersion()
     {
         var indicator = new VelmeNo();
-        // The first live fragment arrives while the history loads; the answer then holds it too.
-        Play(indicator, 5, ("08:27:05", 1), ("08:27:40", 4), ("08:27:40", 8), ("08:28:10", -5), ("08:28:10", -10), ("08:28:20", 1));
+        // The first live fragment grows the last history trade while the history loads; the next grows it again.
+        Play(indicator, 5, ("08:27:05", 1), ("08:27:40", 4), ("08:27:40", 3), ("08:27:40", 5), ("08:28:10", -5), ("08:28:10", -10), ("08:28:20", 1));
 
         Assert.Equal(new[] { 1m, 12m, 12m, 0m }, Buckets(indicator, 0));
         Assert.Equal(new[] { 2m, -3m, -3m, 0m }, Buckets(indicator, 1));
+
+        // A trade that is reported and then updated while the history loads is counted once.
+        var waiting = new VelmeNo();
+        Play(new Chart(TimeSpan.FromMinutes(1)) { AnswersAtOnce = false }, waiting, 2, ("08:27:05", 1), ("08:27:40", 4), ("08:27:40", 8));
+
+        Assert.Equal(new[] { 1m, 12m, 12m, 0m }, Buckets(waiting, 0));
     }
 
     [Fact]
