@@ -789,25 +789,25 @@ public partial class VelmeNo : Indicator
     }
 
     [Display(GroupName = "7. Divergence", Name = "Small bucket (1-4)", Order = 20)]
-    [Range(1, 4)]
+    [Range(1, BucketCount)]
     public int SmallBucket
     {
         get => _smallBucket;
         set
         {
-            _smallBucket = Math.Clamp(value, 1, 4);
+            _smallBucket = Math.Clamp(value, 1, BucketCount);
             RecalculateValues();
         }
     }
 
     [Display(GroupName = "7. Divergence", Name = "Big bucket (1-4)", Order = 30)]
-    [Range(1, 4)]
+    [Range(1, BucketCount)]
     public int BigBucket
     {
         get => _bigBucket;
         set
         {
-            _bigBucket = Math.Clamp(value, 1, 4);
+            _bigBucket = Math.Clamp(value, 1, BucketCount);
             RecalculateValues();
         }
     }
@@ -1119,12 +1119,7 @@ public partial class VelmeNo : Indicator
                 _barDelta[b][bar] -= _lastTradeDelta[b];
         }
 
-        if (bar != _lastTradeBar)
-        {
-            Array.Clear(_lastTradeDelta, 0, BucketCount);
-            _lastTradeBar = bar;
-        }
-
+        _lastTradeBar = bar;
         Array.Clear(_lastTradeDelta, 0, BucketCount);
 
         decimal signed = trade.Volume * (trade.Direction == TradeDirection.Buy ? 1 : -1);
@@ -1310,7 +1305,7 @@ public partial class VelmeNo : Indicator
             if (b == 0 || IsSessionStart(b))
                 _sessOf[b] = b;
             else
-                _sessOf[b] = b > 0 ? _sessOf[b - 1] : 0;
+                _sessOf[b] = _sessOf[b - 1];
         }
         _sessMapUpTo = bar;
     }
@@ -1541,7 +1536,7 @@ public partial class VelmeNo : Indicator
 
     private string SpotValues()
     {
-        int bucket = Math.Clamp(_bigBucket - 1, 0, 3);
+        int bucket = Math.Clamp(_bigBucket - 1, 0, BucketCount - 1);
         int first = Math.Max(0, _historyStartBar);
         int last = CurrentBar - 1;
         if (last <= first)
@@ -1666,7 +1661,6 @@ public partial class VelmeNo : Indicator
         if (Container == null)
             return 0;
 
-        RenderFont font = BannerFont;
         Rectangle region = Container.Region;
         string[] lines = string.IsNullOrEmpty(detail) ? new[] { text } : new[] { text, detail };
 
@@ -1674,7 +1668,7 @@ public partial class VelmeNo : Indicator
         int height = 0;
         foreach (string line in lines)
         {
-            Size size = context.MeasureString(line, font);
+            Size size = context.MeasureString(line, BannerFont);
             if (size.Width > width)
                 width = size.Width;
             height += size.Height + 2;
@@ -1687,8 +1681,8 @@ public partial class VelmeNo : Indicator
         int y = box.Top + 4;
         foreach (string line in lines)
         {
-            context.DrawString(line, font, Color.FromArgb(255, 255, 210, 210), box.Left + 7, y);
-            y += context.MeasureString(line, font).Height + 2;
+            context.DrawString(line, BannerFont, Color.FromArgb(255, 255, 210, 210), box.Left + 7, y);
+            y += context.MeasureString(line, BannerFont).Height + 2;
         }
 
         return box.Height + 4;
