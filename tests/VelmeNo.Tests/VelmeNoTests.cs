@@ -8,7 +8,7 @@ using Xunit;
 
 namespace VelmeNo.Tests;
 
-/// <summary>Each job of the indicator, run as the platform runs it: loaded on a chart, history answered, live trades played.</summary>
+/// <summary>What the indicator does, run as the platform runs it: loaded on a chart, history answered, live trades played.</summary>
 public class VelmeNoTests
 {
     private static readonly DateTime Day = new DateTime(2026, 12, 9);
